@@ -158,6 +158,9 @@ class Program
         });
     }
 
+    // The two output handlers call Log from two threads, so every append runs under this lock.
+    static readonly object LogLock = new object();
+
     static void Log(string logPath, string message)
     {
         // logPath is set only in server mode, so every Log call in other modes does nothing.
@@ -166,7 +169,10 @@ class Program
         try
         {
             string line = string.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}", DateTime.Now, message);
-            File.AppendAllText(logPath, line + Environment.NewLine);
+            lock (LogLock)
+            {
+                File.AppendAllText(logPath, line + Environment.NewLine);
+            }
         }
         catch { }
     }

@@ -93,5 +93,17 @@ test_missing() {
 test_missing nodejs/node.exe node.exe; result "--server logs a missing node.exe" $?
 test_missing app/server/index.js index.js; result "--server logs a missing index.js" $?
 
+# --server with a script that writes to stdout and stderr at once: every line reaches the log.
+test_both_pipes() {
+    mv app/server/index.js app/server/index.js.away
+    echo "for (let i = 0; i < 1000; i++) { console.log('out ' + i); console.error('err ' + i); }" > app/server/index.js
+    mark_log
+    timeout 20 dotnet Program.dll --server > out.txt 2>&1
+    mv app/server/index.js.away app/server/index.js
+    [ "$(new_log | grep -c '] out [0-9]*$')" = 1000 ] && [ "$(new_log | grep -c '] \[ERR\] err [0-9]*$')" = 1000 ] \
+        && [ "$(new_log | tail -n 1 | cut -d' ' -f3-)" = 'Server stopped.' ]
+}
+test_both_pipes; result "--server logs every line of stdout and stderr" $?
+
 echo "$pass passed, $fail failed"
 [ "$fail" -eq 0 ]
