@@ -36,6 +36,9 @@ new_log() {
 new_log_has() {
     new_log | grep -q "$1"
 }
+stopped_last() {
+    [ "$(new_log | tail -n 1 | cut -d' ' -f3-)" = 'Server stopped.' ]
+}
 
 # Counts a case as passed when the status given is 0.
 result() {
@@ -48,10 +51,9 @@ cd "$dir"
 # No flag: the server's line, then the browser's, and the server runs on after the launcher returns.
 test_no_flag() {
     timeout 20 dotnet Program.dll > out.txt 2>&1 || return 1
-    local server browser
+    local server browser pids
     server=$(grep -n '^Server listening on localhost:38080$' out.txt | cut -d: -f1)
     browser=$(grep -n '^Browser opened: https://localhost:38080/dashboard$' out.txt | cut -d: -f1)
-    local pids
     pids=$(server_pids)
     for pid in $pids; do kill "$pid"; done
     [ -n "$server" ] && [ -n "$browser" ] && [ "$server" -lt "$browser" ] && [ -n "$pids" ]
@@ -77,7 +79,7 @@ test_server() {
     new_log_has '] PCSpeaker Server Starting$' && new_log_has "] Server started (PID: $pid)$" || return 1
     kill "$pid"
     wait "$launcher" || return 1
-    [ ! -e "$pidfile" ] && [ "$(new_log | tail -n 1 | cut -d' ' -f3-)" = 'Server stopped.' ]
+    [ ! -e "$pidfile" ] && stopped_last
 }
 test_server; result "--server logs the server and cleans up after it" $?
 
@@ -100,8 +102,7 @@ test_both_pipes() {
     mark_log
     timeout 20 dotnet Program.dll --server > out.txt 2>&1
     mv app/server/index.js.away app/server/index.js
-    [ "$(new_log | grep -c '] out [0-9]*$')" = 1000 ] && [ "$(new_log | grep -c '] \[ERR\] err [0-9]*$')" = 1000 ] \
-        && [ "$(new_log | tail -n 1 | cut -d' ' -f3-)" = 'Server stopped.' ]
+    [ "$(new_log | grep -c '] out [0-9]*$')" = 1000 ] && [ "$(new_log | grep -c '] \[ERR\] err [0-9]*$')" = 1000 ] && stopped_last
 }
 test_both_pipes; result "--server logs every line of stdout and stderr" $?
 
