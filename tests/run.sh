@@ -31,7 +31,7 @@ mark_log() {
     start=$(stat -c %s "$log" 2>/dev/null || echo 0)
 }
 new_log() {
-    tail -c "+$((start + 1))" "$log"
+    tail -c "+$((start + 1))" "$log" 2> /dev/null
 }
 new_log_has() {
     new_log | grep -q "$1"
