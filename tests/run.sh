@@ -97,12 +97,13 @@ test_missing app/server/index.js index.js; result "--server logs a missing index
 
 # --server with a script that writes to stdout and stderr at once: every line reaches the log.
 test_both_pipes() {
+    local lines=5000
     mv app/server/index.js app/server/index.js.away
-    echo "for (let i = 0; i < 5000; i++) { console.log('out ' + i); console.error('err ' + i); }" > app/server/index.js
+    echo "for (let i = 0; i < $lines; i++) { console.log('out ' + i); console.error('err ' + i); }" > app/server/index.js
     mark_log
     timeout 20 dotnet Program.dll --server > out.txt 2>&1
     mv app/server/index.js.away app/server/index.js
-    [ "$(new_log | grep -c '] out [0-9]*$')" = 5000 ] && [ "$(new_log | grep -c '] \[ERR\] err [0-9]*$')" = 5000 ] && stopped_last
+    [ "$(new_log | grep -c '] out [0-9]*$')" = "$lines" ] && [ "$(new_log | grep -c '] \[ERR\] err [0-9]*$')" = "$lines" ] && stopped_last
 }
 test_both_pipes; result "--server logs every line of stdout and stderr" $?
 
